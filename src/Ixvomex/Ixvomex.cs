@@ -382,7 +382,7 @@ namespace Ixvomex
             {
                 audiosamples = Core.ConvertToMono(audiosamples, 1.0f);
                 byte[] packet = null;
-                if (audioEncodingType == AudioEncodingType.PCM)
+                if (audioEncodingType == AudioEncodingType.UncompressedPCM)
                 {
                     packet = Core.EncodeAudio(audiosamples);
                 }
@@ -463,7 +463,7 @@ namespace Ixvomex
                             // Create a task to encode the audio asynchronously
                             Task<byte[]> encodingTask = null;
 
-                            if(audioEncodingType == AudioEncodingType.PCM)
+                            if(audioEncodingType == AudioEncodingType.UncompressedPCM)
                             {
                                 encodingTask = Core.EncodeAudioAsync(audioSamples);
                             }

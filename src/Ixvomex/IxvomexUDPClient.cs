@@ -253,17 +253,17 @@ namespace Ixvomex
 
                         //decoding logic
 
-                        if ((IxvomexArithmeticAudioEncoder)audioPayload.encodingType == IxvomexArithmeticAudioEncoder.ARITHMETIC_ENCODING_S8LE)
+                        if ((AudioEncodingType)audioPayload.encodingType == AudioEncodingType.UncompressedPCM)
                         {
                             arr = await IxvomexClient.instance.Core.DecodeAudioAsync(decompressedPayload);
                         }
 
-                        if ((IxvomexArithmeticAudioEncoder)audioPayload.encodingType == IxvomexArithmeticAudioEncoder.ARITHMETIC_ENCODING_MULAW8)
+                        if ((AudioEncodingType)audioPayload.encodingType == AudioEncodingType.MuLaw)
                         {
                             arr = await IxvomexClient.instance.Core.DecodeAudioAsyncMuLaw(decompressedPayload);
                         }
 
-                        if ((IxvomexArithmeticAudioEncoder)audioPayload.encodingType == IxvomexArithmeticAudioEncoder.ARITHMETIC_ENCODING_ADPCM8)
+                        if ((AudioEncodingType)audioPayload.encodingType == AudioEncodingType.ADPCM)
                         {
                             arr = await IxvomexClient.instance.Core.DecodeAudioAsyncADPCM(decompressedPayload);
                         }
