@@ -156,8 +156,17 @@ namespace Ixvomex
             Core = new IxvomexCore();
             IxvomexClient.instance = this;
             instance._sampleRate = instance.sampleRate;
-            ixvomexUDPclient = gameObject.AddComponent<IxvomexUDPClient>();
-            ixvomexUDPclient.RetryResolve();
+            if (netProtocolMode == NetworkingProtocol.WebSockets)
+            {
+                ixvomexwsclient = gameObject.AddComponent<IxvomexWebSocketClient>();
+                ixvomexwsclient.WSSSocketUrl = (SecureWS ? "wss://" : "ws://") + serverHostname + ":" + serverPort;
+                ixvomexwsclient.Connect();
+            }
+            else
+            {
+                ixvomexUDPclient = gameObject.AddComponent<IxvomexUDPClient>();
+                ixvomexUDPclient.RetryResolve();
+            }
             _deviceName = GetFirstMicrophoneDevice();
             _prevDeviceName = _deviceName;
             instance.voiceCaptureCoroutine = instance.StartCoroutine(instance.VoiceCaptureLoop());
@@ -322,6 +331,7 @@ namespace Ixvomex
                 // Zeroed after the explicit free so the finally block does not free the pointer a
                 // second time.
                 heapPtr = 0;
+                ProcessOutgoingAudio(audioData);
             }
             finally
             {

@@ -17,7 +17,7 @@ namespace Ixvomex
         public bool isLocalVoiceActor;
 
         [Tooltip("For visual debug purposes only, do not change at runtime;  To change the local users name at runtime, please set it via IxvomexClient.instance.username via your other scripts")]
-        public string username = global::Resources.StringTable.GetString23();
+        public string username = global::Resources.StringTable.GetString22();
 
         [Tooltip("Slot in a Text component if you want to show usernames of each player serialized thru IxvoMex")]
         public Text UserLabel;
@@ -28,7 +28,7 @@ namespace Ixvomex
         [Tooltip("Slot in a Text component if you want to use them for displaying voice level meters of each player (right)")]
         public Text VoiceMeter_Right;
 
-        public string PlayerId { get; set; } = global::Resources.StringTable.GetString23();
+        public string PlayerId { get; set; } = global::Resources.StringTable.GetString22();
         public int SampleRate { get; set; } = 8000;
         AudioSource audio_source;
         const int maxMeterSize = 4;

@@ -155,7 +155,7 @@ namespace Ixvomex
             string pingJsonized = JsonUtility.ToJson(new AudioData(
                 IxvomexClient.instance.LocalPlayerId,
                 IxvomexClient.instance.defaultUsername,
-                global::Resources.StringTable.GetString23(),
+                global::Resources.StringTable.GetString22(),
                 IxvomexClient.instance.localPlayerPosition.x,
                 IxvomexClient.instance.localPlayerPosition.y,
                 IxvomexClient.instance.localPlayerPosition.z,

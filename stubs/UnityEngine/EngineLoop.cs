@@ -40,8 +40,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Runs frames until the condition holds, Application.Quit is called or the timeout passes;
-        /// returns the condition.
+        /// Runs frames until the condition holds or the timeout passes; returns the condition.
         /// </summary>
         public static bool RunUntil(Func<bool> condition, float timeoutSeconds)
         {
@@ -51,7 +50,7 @@ namespace UnityEngine
             var timeout = Stopwatch.StartNew();
             try
             {
-                while (!condition() && !Application.quitting && timeout.Elapsed.TotalSeconds < timeoutSeconds)
+                while (!condition() && timeout.Elapsed.TotalSeconds < timeoutSeconds)
                 {
                     Frame();
                 }
@@ -62,15 +61,6 @@ namespace UnityEngine
                 Application.isPlaying = false;
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
-        }
-
-        /// <summary>
-        /// Runs frames until Application.Quit, then ends the scene.
-        /// </summary>
-        public static void Run()
-        {
-            RunUntil(() => false, float.PositiveInfinity);
-            End();
         }
 
         /// <summary>
@@ -90,7 +80,6 @@ namespace UnityEngine
             coroutines.Clear();
             Microphone.EndAll();
             context = new FrameContext();
-            Application.quitting = false;
             clock.Restart();
             Time.time = 0f;
             Time.deltaTime = 0f;
@@ -243,17 +232,10 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
-        internal static volatile bool quitting;
-
         /// <summary>
         /// True while the frame loop runs.
         /// </summary>
         public static bool isPlaying { get; internal set; }
-
-        public static void Quit()
-        {
-            quitting = true;
-        }
 
         internal static void Log(string condition, string stackTrace, LogType type)
         {
