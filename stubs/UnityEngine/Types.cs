@@ -16,11 +16,6 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
-
-        public override string ToString()
-        {
-            return $"({x:F2}, {y:F2}, {z:F2})";
-        }
     }
 
     public struct Quaternion
