@@ -335,7 +335,7 @@ namespace Ixvomex
             }
             finally
             {
-                if (heapPtr != 0)
+                if (heapPtr > 0)
                 {
                     FreePointer(heapPtr);
                 }

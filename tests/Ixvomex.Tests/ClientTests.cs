@@ -200,7 +200,7 @@ namespace Ixvomex.Tests
             Application.logMessageReceived += log;
             try
             {
-                foreach (string message in new[] { "", "1,2,3", "0,100" })
+                foreach (string message in new[] { "", "1,2,3", "0,100", "-3,100" })
                 {
                     logs.Clear();
                     client.ParseHeapPointer(message);
