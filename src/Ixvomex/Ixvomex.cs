@@ -310,7 +310,7 @@ namespace Ixvomex
                 }
 
                 // Upper bound on the float count before allocating. Oversize requests are rejected
-                // and their buffer is still freed.
+                // and their buffer is freed by the finally block.
                 const int maxLength = 10000000;
                 if (!int.TryParse(parts[1], out int length) || length <= 0)
                 {
@@ -321,7 +321,6 @@ namespace Ixvomex
                 if (length > maxLength)
                 {
                     Debug.LogError(StringTable.GetString9());
-                    FreePointer(heapPtr);
                     return;
                 }
 
@@ -344,37 +343,37 @@ namespace Ixvomex
 
         /// <summary>
         /// Unmuting restarts capture after a short delay through StartMicrophoneDelay.
-        /// MicButtonIcon must be assigned, or the color change throws.
         /// </summary>
         public void ToggleMic()
         {
             isRecording = !isRecording;
             if (isRecording)
             {
-                MicButtonIcon.color = new Color(0, 1, 0);
+                if (MicButtonIcon != null)
+                    MicButtonIcon.color = new Color(0, 1, 0);
                 StartCoroutine(StartMicrophoneDelay());
 
             }
             else
             {
-                MicButtonIcon.color = new Color(1, 0, 0);
+                if (MicButtonIcon != null)
+                    MicButtonIcon.color = new Color(1, 0, 0);
             }
         }
 
-        /// <summary>
-        /// BroadcastButtonIcon must be assigned, or the color change throws.
-        /// </summary>
         public void ToggleBroadcastMode()
         {
             broadcastMode = !broadcastMode;
             if (broadcastMode)
             {
-                BroadcastButtonIcon.color = new Color(0, 1, 0);
+                if (BroadcastButtonIcon != null)
+                    BroadcastButtonIcon.color = new Color(0, 1, 0);
 
             }
             else
             {
-                BroadcastButtonIcon.color = new Color(1, 0, 0);
+                if (BroadcastButtonIcon != null)
+                    BroadcastButtonIcon.color = new Color(1, 0, 0);
             }
         }
 
@@ -770,11 +769,9 @@ namespace Ixvomex
             {
                 if(Application.isPlaying)
                 {
-                    GameObject newplayer = UnityEngine.Object.Instantiate(IxvomexClient.instance.playerPrefab, new Vector3(x, y, z), Quaternion.identity);
-                    // Entries with the blank ID are not tracked, yet the prefab is still
-                    // instantiated.
                     if (ID.Trim() != StringTable.GetString22())
                     {
+                        GameObject newplayer = UnityEngine.Object.Instantiate(IxvomexClient.instance.playerPrefab, new Vector3(x, y, z), Quaternion.identity);
                         // A zero-based buffer is created lazily, on the next packet from this
                         // player, through CircleBufferInit.
                         PlayerTracker.Add(new PlayerTrackerEntry(PLAYERNAMESTRING, ID, 0.0f, newplayer, null, new Vector3(x, y, z), Time.time));

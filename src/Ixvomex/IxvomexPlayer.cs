@@ -155,9 +155,9 @@ namespace Ixvomex
             if (audioSource.clip == null)
                 return 0f;
 
-            // Reads from offset 256 of the clip, not from the current playback position, so the
+            // Reads from the start of the clip, not from the current playback position, so the
             // value reflects a fixed part of the clip.
-            audioSource.clip.GetData(samples, sampleWindow);
+            audioSource.clip.GetData(samples, 0);
 
             for (int i = 0; i < samples.Length; i++)
             {

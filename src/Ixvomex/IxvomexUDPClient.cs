@@ -269,10 +269,9 @@ namespace Ixvomex
                         }
 
 
-                        // An unknown encoding type leaves arr null and returns from the method,
-                        // which ends the listen loop for good, not just for this packet.
+                        // An unknown encoding type leaves arr null; only this packet is dropped.
                         if (arr == null)
-                            return;
+                            continue;
 
                         IxvomexClient.instance.HandleIncomingVoicePacket(   
                             arr,   

@@ -118,6 +118,20 @@ namespace Ixvomex.Tests
         }
 
         [Fact]
+        public void TogglesWorkWithoutTheOptionalButtonImages()
+        {
+            using var scene = new Scene();
+            scene.client.MicButtonIcon = null;
+            scene.client.BroadcastButtonIcon = null;
+
+            scene.client.ToggleMic();
+            scene.client.ToggleBroadcastMode();
+
+            Assert.True(EngineLoop.RunUntil(() => Microphone.IsRecording(VoiceChatScene.MicrophoneName), 5f));
+            scene.Next(p => p.uuid == scene.client.LocalPlayerId && p.bcastMode && p.audioData != "");
+        }
+
+        [Fact]
         public void MutedClientKeepsPingingAndSilentRemotePlayersTimeOut()
         {
             using var scene = new Scene();

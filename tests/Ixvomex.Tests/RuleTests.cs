@@ -32,15 +32,33 @@ namespace Ixvomex.Tests
         }
 
         [Fact]
-        public void APacketForOurOwnIdSpawnsNoPlayer()
+        public void APacketWithAnUnknownEncodingIsDroppedAndListeningGoesOn()
         {
             using var scene = new Scene();
+            AudioData unknown = scene.Voice("mallory", Chunk);
+            unknown.encodingType = 9;
+
+            scene.Send(unknown);
+            scene.Send(scene.Voice("carol", Chunk));
+
+            Assert.NotNull(scene.Tracked("carol"));
+            Assert.Null(scene.Tracked("mallory", 0f));
+        }
+
+        [Fact]
+        public void PacketsForOurOwnIdOrABlankIdSpawnNoPlayer()
+        {
+            using var scene = new Scene();
+            scene.client.playerPrefab.AddComponent<SpawnCounter>();
+            SpawnCounter.spawned = 0;
 
             scene.Send(scene.Voice(scene.client.LocalPlayerId, Chunk));
+            scene.Send(scene.Voice("  ", Chunk));
             scene.Send(scene.Voice("carol", Chunk));
 
             Assert.NotNull(scene.Tracked("carol"));
             Assert.Equal(2, scene.client.PlayerTracker.Count);
+            Assert.Equal(1, SpawnCounter.spawned);
         }
 
         [Fact]
@@ -57,6 +75,32 @@ namespace Ixvomex.Tests
             scene.Send(scene.Voice("carol", Chunk));
             GameObject second = scene.Tracked("carol").playerGameObj;
             Assert.True(second != null && !ReferenceEquals(first, second));
+        }
+
+        [Fact]
+        public void ThePeakLevelIsTakenFromTheClipsFirstSamples()
+        {
+            using var scene = new Scene();
+            AudioClip clip = AudioClip.Create("voice", 4000, 1, Scene.Rate, false);
+            clip.SetData(new[] { 0.1f, -0.5f, 0.2f }, 0);
+            AudioSource source = scene.localPlayer.GetComponent<AudioSource>();
+            source.clip = clip;
+            source.Play();
+
+            Assert.Equal(0.5f, scene.localPlayer.GetPeakLevel(source));
+        }
+
+        /// <summary>
+        /// On the remote player prefab: counts the copies that are made of it.
+        /// </summary>
+        sealed class SpawnCounter : MonoBehaviour
+        {
+            internal static int spawned;
+
+            void Awake()
+            {
+                spawned++;
+            }
         }
     }
 }
