@@ -256,7 +256,7 @@ namespace Ixvomex
 
         public void StartMicCapture()
         {
-            _selectedMicrophone = Microphone.devices[0];
+            _selectedMicrophone = GetFirstMicrophoneDevice();
             // The clip is one second long and looping, so it holds exactly sampleRate samples. The
             // capture loop must read faster than once per second, or the write head laps the read
             // position and audio is lost.

@@ -86,7 +86,7 @@ namespace Ixvomex
 
             // Encryption is used only when it is enabled and both key and IV are non-empty;
             // otherwise the frame is compressed instead. Both branches build the same packet apart
-            // from the audio bytes.
+            // from the audio bytes and the encrypted flag.
             if (IxvomexClient.instance.enableEncryption && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionKey) && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionIV))
             {
                 // The input is expected to be Base64; invalid text throws here, outside the try
@@ -125,7 +125,7 @@ namespace Ixvomex
                     IxvomexClient.instance.sampleRate,
                     IxvomexClient.instance.broadcastMode,
                     IxvomexClient.instance.interestGroup,
-                    IxvomexClient.instance.enableEncryption,
+                    false,
                     (int)IxvomexClient.instance.audioEncodingType
                 );
             }            

@@ -58,12 +58,12 @@ namespace Ixvomex
                     var decryptResult = IxvomexClient.instance.Core.DecryptAudioData(encodedAudio, IxvomexClient.instance.encryptionKey, IxvomexClient.instance.encryptionIV);
                     bool isDecrypt = decryptResult.Item1;
                     byte[] decryptAudio = decryptResult.Item2;
+                    // A failed decryption drops only this packet.
                     if (!isDecrypt)
                     {
                         if (IxvomexClient.instance.debugEnabled) Debug.LogError($"Decryption Error!");
+                        return;
                     }
-                    // The decrypted bytes are used even when isDecrypt is false. Only the log line
-                    // distinguishes the two cases.
                     encodedAudio = decryptAudio;
                 }
                 else
@@ -219,8 +219,7 @@ namespace Ixvomex
             if (serializedData.Length < 1) return;
             AudioData messageToSend = null;
             // The sender encrypts only when enableEncryption is set and both key and IV are
-            // non-empty. The encrypted flag is written from enableEncryption alone, so a missing
-            // key still sends compressed data flagged as encrypted.
+            // non-empty; otherwise it compresses and flags the packet as not encrypted.
             if (IxvomexClient.instance.enableEncryption && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionKey) && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionIV))
             {
                 //Encrypt Audio
@@ -233,7 +232,7 @@ namespace Ixvomex
                 //Compress Audio
                 byte[] encodedData = System.Convert.FromBase64String(serializedData);
                 serializedData = System.Convert.ToBase64String(IxvomexClient.instance.Core.Compress(encodedData, IxvomexClient.instance.compressionLevel));
-                messageToSend = new AudioData(IxvomexClient.instance.LocalPlayerId, IxvomexClient.instance.defaultUsername, serializedData, IxvomexClient.instance.localPlayerPosition.x, IxvomexClient.instance.localPlayerPosition.y, IxvomexClient.instance.localPlayerPosition.z, IxvomexClient.instance.sampleRate, IxvomexClient.instance.broadcastMode, IxvomexClient.instance.interestGroup, IxvomexClient.instance.enableEncryption, (int)IxvomexClient.instance.audioEncodingType);
+                messageToSend = new AudioData(IxvomexClient.instance.LocalPlayerId, IxvomexClient.instance.defaultUsername, serializedData, IxvomexClient.instance.localPlayerPosition.x, IxvomexClient.instance.localPlayerPosition.y, IxvomexClient.instance.localPlayerPosition.z, IxvomexClient.instance.sampleRate, IxvomexClient.instance.broadcastMode, IxvomexClient.instance.interestGroup, false, (int)IxvomexClient.instance.audioEncodingType);
             }
 
             string jsonString = JsonUtility.ToJson(messageToSend);
