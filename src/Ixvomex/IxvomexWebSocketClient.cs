@@ -74,9 +74,9 @@ namespace Ixvomex
                 float[] decodedAudio = null;
 
                 //Check which Codec used
-                if (audioData.encodingType == 0) decodedAudio = IxvomexClient.instance.Core.DecodeAudio(encodedAudio);
-                if (audioData.encodingType == 1) decodedAudio = IxvomexClient.instance.Core.DecodeAudioMuLaw(encodedAudio);
-                if (audioData.encodingType == 2) decodedAudio = IxvomexClient.instance.Core.DecodeAudioADPCM(encodedAudio);
+                if ((AudioEncodingType)audioData.encodingType == AudioEncodingType.UncompressedPCM) decodedAudio = IxvomexClient.instance.Core.DecodeAudio(encodedAudio);
+                if ((AudioEncodingType)audioData.encodingType == AudioEncodingType.MuLaw) decodedAudio = IxvomexClient.instance.Core.DecodeAudioMuLaw(encodedAudio);
+                if ((AudioEncodingType)audioData.encodingType == AudioEncodingType.ADPCM) decodedAudio = IxvomexClient.instance.Core.DecodeAudioADPCM(encodedAudio);
 
                 if (decodedAudio is null) return;
 
