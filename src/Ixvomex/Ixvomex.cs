@@ -129,7 +129,7 @@ namespace Ixvomex
         private string _selectedMicrophone;
         private AudioClip _microphoneClip;
         private int _lastSamplePosition = 0;
-        private const int _packetsize = 4;
+        private const int _maxMeterSize = 4;
         private string _prevDeviceName;
         private string _deviceName;
         private IxvomexWebSocketClient ixvomexwsclient;
@@ -640,13 +640,13 @@ namespace Ixvomex
                     {
                         IxvomexPlayer player = playerEntry.playerGameObj.GetComponentInChildren<IxvomexPlayer>();
                         // With the extra factor of 250, a loudness of 0.4 gives micLevel 100,
-                        // which fills all _packetsize (4) meter segments.
+                        // which fills all _maxMeterSize (4) meter segments.
                         float micLevel = GetMicLoudness() * 250;
 
                         // Maps micLevel 0 to 100 onto 0 to 4 symbols. For example, micLevel 60
                         // gives round(240 / 100) = 2 symbols, and values above 100 clamp to 4.
-                        int voicemeterLevel = Mathf.Clamp(Mathf.RoundToInt((micLevel * _packetsize) / 100), 0, _packetsize);
-                        int voicemeterLevel2 = Mathf.Clamp(Mathf.RoundToInt((micLevel * _packetsize) / 100), 0, _packetsize);
+                        int voicemeterLevel = Mathf.Clamp(Mathf.RoundToInt((micLevel * _maxMeterSize) / 100), 0, _maxMeterSize);
+                        int voicemeterLevel2 = Mathf.Clamp(Mathf.RoundToInt((micLevel * _maxMeterSize) / 100), 0, _maxMeterSize);
 
                         string voicemeterText = new string('(', voicemeterLevel);
                         string voicemeterText2 = new string(')', voicemeterLevel2);
