@@ -325,7 +325,7 @@ namespace Ixvomex
                 }
 
                 float[] audioData = new float[length];
-                System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)heapPtr, audioData, 0, length);
+                Marshal.Copy((IntPtr)heapPtr, audioData, 0, length);
                 FreePointer(heapPtr);
                 // Zeroed after the explicit free so the finally block does not free the pointer a
                 // second time.
@@ -548,7 +548,7 @@ namespace Ixvomex
 
         public void RefreshMicDevices()
         {
-            micDeviceList = Microphone.devices.ToList<string>();
+            micDeviceList = Microphone.devices.ToList();
             if (debugEnabled)
                 Debug.Log("Available devices: " + string.Join(", ", micDeviceList));
         }

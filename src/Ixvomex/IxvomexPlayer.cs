@@ -47,14 +47,14 @@ namespace Ixvomex
 
             if (isLocalVoiceActor)
             {
-                IxvomexClient.instance.localPlayerPosition = new Vector3(this.gameObject.transform.position.x, this.gameObject.transform.position.y, this.gameObject.transform.position.z);
+                IxvomexClient.instance.localPlayerPosition = this.gameObject.transform.position;
                 // A fresh GUID is made on every start, so the local id is never kept across
                 // sessions.
                 PlayerId = Guid.NewGuid().ToString();
                 IxvomexClient.instance.LocalPlayerId = PlayerId;
                 // The local player is registered in the tracker with a null second object argument
                 // and the current time.
-                IxvomexClient.instance.PlayerTracker.Add(new PlayerTrackerEntry(username.ToString(), IxvomexClient.instance.LocalPlayerId, 0.0f, this.gameObject, null, this.gameObject.transform.position, Time.time));
+                IxvomexClient.instance.PlayerTracker.Add(new PlayerTrackerEntry(username, IxvomexClient.instance.LocalPlayerId, 0.0f, this.gameObject, null, this.gameObject.transform.position, Time.time));
             }
         }
 
@@ -72,9 +72,9 @@ namespace Ixvomex
             {
                 if (isLocalVoiceActor)
                 {
-                    IxvomexClient.instance.localPlayerPosition = new Vector3(this.gameObject.transform.position.x, this.gameObject.transform.position.y, this.gameObject.transform.position.z);
-                    IxvomexClient.instance.defaultUsername = username.ToString();
-                    IxvomexClient.instance.LocalPlayerId = PlayerId.ToString();
+                    IxvomexClient.instance.localPlayerPosition = this.gameObject.transform.position;
+                    IxvomexClient.instance.defaultUsername = username;
+                    IxvomexClient.instance.LocalPlayerId = PlayerId;
 
                     if (UserLabel != null)
                     {

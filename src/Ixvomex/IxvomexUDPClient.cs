@@ -30,7 +30,7 @@ namespace Ixvomex
         {
             // Only an IPv4 address is accepted; a host with only IPv6 records logs an error and
             // leaves no endpoint, so nothing is sent or heard.
-            IPAddress ipAddress = Dns.GetHostAddresses(IxvomexClient.instance.serverHostname).FirstOrDefault(addr => addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            IPAddress ipAddress = Dns.GetHostAddresses(IxvomexClient.instance.serverHostname).FirstOrDefault(addr => addr.AddressFamily == AddressFamily.InterNetwork);
 
             if (ipAddress != null)
             {
@@ -50,7 +50,7 @@ namespace Ixvomex
             // but every received packet is then dropped by the endpoint check.
             try
             {
-                serverEndPoint = new IPEndPoint(IPAddress.Parse(ipAddress.ToString()), IxvomexClient.instance.serverPort);
+                serverEndPoint = new IPEndPoint(ipAddress, IxvomexClient.instance.serverPort);
                 
                 if (IxvomexClient.instance.debugEnabled)
                     UnityEngine.Debug.Log(global::Resources.StringTable.GetString45() + IxvomexClient.instance.serverPort.ToString());
@@ -236,7 +236,7 @@ namespace Ixvomex
                                 if(!isSuccess)
                                 {
                                     if (IxvomexClient.instance.debugEnabled)
-                                        UnityEngine.Debug.LogError("[UDPClient] Decryption error!".ToString());
+                                        UnityEngine.Debug.LogError("[UDPClient] Decryption error!");
                                     
                                     continue;
                                 }

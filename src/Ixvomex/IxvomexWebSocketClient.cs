@@ -61,7 +61,7 @@ namespace Ixvomex
                     // A failed decryption drops only this packet.
                     if (!isDecrypt)
                     {
-                        if (IxvomexClient.instance.debugEnabled) Debug.LogError($"Decryption Error!");
+                        if (IxvomexClient.instance.debugEnabled) Debug.LogError("Decryption Error!");
                         return;
                     }
                     encodedAudio = decryptAudio;
@@ -95,8 +95,7 @@ namespace Ixvomex
 
             try
             {
-                string _url = WSSSocketUrl;
-                await _webSocket.ConnectAsync(new Uri(_url), CancellationToken.None);
+                await _webSocket.ConnectAsync(new Uri(WSSSocketUrl), CancellationToken.None);
                 if (IxvomexClient.instance.debugEnabled) Debug.Log("Connected to WebSocket server.");
 
                 Receive();
@@ -223,15 +222,15 @@ namespace Ixvomex
             if (IxvomexClient.instance.enableEncryption && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionKey) && !string.IsNullOrEmpty(IxvomexClient.instance.encryptionIV))
             {
                 //Encrypt Audio
-                byte[] encodedData = System.Convert.FromBase64String(serializedData);
-                serializedData = System.Convert.ToBase64String(IxvomexClient.instance.Core.EncryptAudioData(encodedData, IxvomexClient.instance.encryptionKey, IxvomexClient.instance.encryptionIV, IxvomexClient.instance.compressionLevel));
+                byte[] encodedData = Convert.FromBase64String(serializedData);
+                serializedData = Convert.ToBase64String(IxvomexClient.instance.Core.EncryptAudioData(encodedData, IxvomexClient.instance.encryptionKey, IxvomexClient.instance.encryptionIV, IxvomexClient.instance.compressionLevel));
                 messageToSend = new AudioData(IxvomexClient.instance.LocalPlayerId, IxvomexClient.instance.defaultUsername, serializedData, IxvomexClient.instance.localPlayerPosition.x, IxvomexClient.instance.localPlayerPosition.y, IxvomexClient.instance.localPlayerPosition.z, IxvomexClient.instance.sampleRate, IxvomexClient.instance.broadcastMode, IxvomexClient.instance.interestGroup, IxvomexClient.instance.enableEncryption, (int)IxvomexClient.instance.audioEncodingType);
             }
             else
             {
                 //Compress Audio
-                byte[] encodedData = System.Convert.FromBase64String(serializedData);
-                serializedData = System.Convert.ToBase64String(IxvomexClient.instance.Core.Compress(encodedData, IxvomexClient.instance.compressionLevel));
+                byte[] encodedData = Convert.FromBase64String(serializedData);
+                serializedData = Convert.ToBase64String(IxvomexClient.instance.Core.Compress(encodedData, IxvomexClient.instance.compressionLevel));
                 messageToSend = new AudioData(IxvomexClient.instance.LocalPlayerId, IxvomexClient.instance.defaultUsername, serializedData, IxvomexClient.instance.localPlayerPosition.x, IxvomexClient.instance.localPlayerPosition.y, IxvomexClient.instance.localPlayerPosition.z, IxvomexClient.instance.sampleRate, IxvomexClient.instance.broadcastMode, IxvomexClient.instance.interestGroup, false, (int)IxvomexClient.instance.audioEncodingType);
             }
 
