@@ -230,7 +230,7 @@ namespace Ixvomex
                                 (bool, byte[]) result = IxvomexClient.instance.Core.DecryptAudioData(decompressedPayload, IxvomexClient.instance.encryptionKey, IxvomexClient.instance.encryptionIV);
 
                                 bool isSuccess = result.Item1;
-                                byte[] retString = result.Item2;
+                                byte[] decryptedPayload = result.Item2;
 
                                 // A failed decryption drops only this packet; the loop goes on.
                                 if(!isSuccess)
@@ -241,7 +241,7 @@ namespace Ixvomex
                                     continue;
                                 }
 
-                                decompressedPayload = retString;
+                                decompressedPayload = decryptedPayload;
                             }
                         }
                         else
